@@ -186,7 +186,7 @@ public sealed class GatewayClient : IDisposable
     public Task<JsonElement> Events() { return Call("events", null, null, CancellationToken.None); }
     public Task<JsonElement> SetFavorite(string key, bool on) { return Call("fav", new Dictionary<string, object> { { "key", key }, { "on", on } }, null, CancellationToken.None); }
 
-    public Task<JsonElement> Launch(Dictionary<string, object> body, CancellationToken ct) { return Call("launch", body, null, ct); }
+    public Task<JsonElement> Launch(Dictionary<string, object> body, CancellationToken ct = default(CancellationToken)) { return Call("launch", body, null, ct); }
     public Task<JsonElement> Slow(bool ticket, string note)
     {
         return Call("slow", new Dictionary<string, object> { { "launch", "" }, { "ticket", ticket }, { "note", note ?? "" } }, null, CancellationToken.None);

@@ -40,9 +40,10 @@ public static class Config
         {
             string baseDir = OperatingSystem.IsMacOS()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "TRINITY Receiver")
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TRINITY", "Receiver");
-            // The directory is created on every read, so callers can write settings.json without
-            // checking that it exists.
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TRINITY", "Receiver");
+            // The directory (and a missing config folder above it, which would otherwise give a
+            // path relative to the working directory) is created on every read, so callers can
+            // write settings.json without checking that it exists.
             Directory.CreateDirectory(baseDir);
             // One-time carry-over of settings stored under the pre-rename MWSMON Receiver
             // name, so a binary upgrade doesn't drop the gateway URL / last user.

@@ -380,7 +380,8 @@ public sealed class MainWindow : Window
         }
     }
 
-    async Task LoadTiles()
+    // quiet: a refresh behind another action, whose message (or sign-out) it leaves standing.
+    async Task LoadTiles(bool quiet = false)
     {
         if (_gw == null) return;
         try
@@ -388,10 +389,11 @@ public sealed class MainWindow : Window
             var d = await _gw.Tiles();
             _items = Json.Arr(d, "items").ToList();
             Render();
-            Status("");
+            if (!quiet) Status("");
         }
         catch (GatewayException ex)
         {
+            if (quiet) return;
             if (ex.Status == 401)
             {
                 // _me is fetched again so Route shows the screen that matches the expired session.
@@ -529,8 +531,8 @@ public sealed class MainWindow : Window
         {
             btn.IsEnabled = true;
             // The refresh is not awaited; it picks up the new session state on the tiles, for
-            // example showing Resume.
-            _ = LoadTiles();      // refresh tiles
+            // example showing Resume, and keeps the launch's status line.
+            _ = LoadTiles(quiet: true);      // refresh tiles
         }
     }
 }

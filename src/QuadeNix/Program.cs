@@ -12,9 +12,9 @@ public static class Program
     {
         // `--gateway https://host/vdi` runs this build against that portal straight away.
         for (int i = 0; i + 1 < args.Length; i++)
-            if (args[i] == "--gateway") DorroBex.Config.CommandLineGateway = args[i + 1];
+            if (args[i] == "--gateway") Config.CommandLineGateway = args[i + 1];
         // "--kiosk" matches only as a whole argument, and it is case-sensitive.
-        if (System.Linq.Enumerable.Contains(args, "--kiosk")) DorroBex.Config.CommandLineKiosk = true;
+        if (System.Linq.Enumerable.Contains(args, "--kiosk")) Config.CommandLineKiosk = true;
         return AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .LogToTrace()
