@@ -301,6 +301,9 @@ public sealed class MainWindow : Window
         bar.Children.Add(so);
         DockPanel.SetDock(bar, Dock.Top);
         top.Children.Add(bar);
+        // The note and the tiles outlive each screen built here, so they leave the last one first.
+        if (_note.Parent is Panel last) last.Children.Remove(_note);
+        if (_tiles.Parent is ScrollViewer lastScroll) lastScroll.Content = null;
         DockPanel.SetDock(_note, Dock.Bottom);
         top.Children.Add(_note);
         top.Children.Add(new ScrollViewer { Content = _tiles });
