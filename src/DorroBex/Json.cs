@@ -17,7 +17,7 @@ public static class Json
             // Numbers and booleans come back as their JSON text, e.g. 5 gives "5" and true gives
             // "true". Null, objects and arrays give def.
             if (v.ValueKind == JsonValueKind.Number || v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False)
-                return v.ToString();
+                return v.GetRawText();
         }
         return def;
     }

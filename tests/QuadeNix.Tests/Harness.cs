@@ -86,7 +86,7 @@ public static class H
         var sw = Stopwatch.StartNew();
         while (!done())
         {
-            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("Screen: " + string.Join(" | ", Texts(_last!)));
+            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("Screen: " + (_last == null ? "" : string.Join(" | ", Texts(_last))));
             await Task.Delay(20);
         }
     }
