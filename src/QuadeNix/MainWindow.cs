@@ -109,8 +109,10 @@ public sealed class MainWindow : Window
     void Status(string t, bool err = false)
     {
         _status.Text = t ?? "";
-        // A null foreground falls back to the inherited colour, which clears the error red.
-        _status.Foreground = err ? Avalonia.Media.Brushes.IndianRed : null;
+        // Clearing the local foreground falls back to the inherited colour, which clears the error
+        // red (a null brush would draw nothing).
+        if (err) _status.Foreground = Avalonia.Media.Brushes.IndianRed;
+        else _status.ClearValue(TextBlock.ForegroundProperty);
     }
 
     static TextBlock T(string s, double size = 14, bool bold = false, double op = 1) =>

@@ -95,7 +95,7 @@ public static class H
     public static List<string> Texts(Window w)
     {
         _last = w;
-        return w.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "").ToList();
+        return w.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible && t.Foreground != null).Select(t => t.Text ?? "").ToList();
     }
 
     public static bool Shows(Window w, string part) => Texts(w).Any(t => t.Contains(part));
