@@ -116,6 +116,7 @@ public class JobTests
         Assert.Equal("s3cret\n", File.ReadAllText(Rdp("stdin")));
         Assert.Contains("username:s:alice", File.ReadAllText(Rdp("file")));
         await Until(() => Tile(w, "Linux desktop").OfType<TextBlock>().Any(t => t.Text == "Running"));
+        Assert.True(Shows(w, "Opened in FreeRDP."));   // the refresh after a launch keeps its status
     }
 
     [AvaloniaFact]
