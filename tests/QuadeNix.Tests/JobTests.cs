@@ -186,11 +186,11 @@ public class JobTests
     [AvaloniaFact]
     public async Task ExpiredSignIn_GoesBackToTheSignInForm()
     {
-        var gateway = new Gateway(idleSec: 1);
+        var gateway = new Gateway(idleSec: 2);
         var w = await Start(gateway.Url);
         await SignIn(w, "dave", "dave-pw");
         await Until(() => Shows(w, "No desktops"));
-        await Task.Delay(2000);
+        await Task.Delay(3000);
         await Click(w, "Refresh", () => Shows(w, "Your sign-in has expired - sign in again."));
         Assert.True(Shows(w, "use your company account"));
     }
