@@ -57,7 +57,7 @@ api.MapPost("/totp", async (HttpContext ctx) =>
     {
         var s = Current(ctx);
         if (s == null || s.State != "totp") return Err(401, "Sign in with your user name and password first.");
-        if (!CsrfOk(ctx, s)) return Err(403, "The request was refused (anti-forgery check).");
+        if (CsrfRefusal(ctx, s) is { } no) return no;
         string code = Str(b, "code").Trim();
         if (!TotpOk(s.User.Secret!, code) && !s.User.Recovery.Remove(code))
             return Err(400, "That code is not right - enter the current code from your authenticator app.");
@@ -199,7 +199,7 @@ api.MapPost("/logout", (HttpContext ctx) =>
     {
         var s = Current(ctx);
         if (s == null) return Results.Json(new { });
-        if (!CsrfOk(ctx, s)) return Err(403, "The request was refused (anti-forgery check).");
+        if (CsrfRefusal(ctx, s) is { } no) return no;
         sessions.Remove(s.Id);
         foreach (var k in s.User.Sessions.Keys.ToList()) s.User.Sessions[k] = "disconnected";
         s.User.Event("Signed out");
@@ -223,11 +223,13 @@ Session? SignedIn(HttpContext ctx, bool post, out IResult? refusal)
 {
     var s = Current(ctx);
     refusal = s == null || s.State != "ok" ? Err(401, "You are not signed in.")
-        : post && !CsrfOk(ctx, s) ? Err(403, "The request was refused (anti-forgery check).") : null;
+        : post ? CsrfRefusal(ctx, s) : null;
     return refusal == null ? s : null;
 }
 
-bool CsrfOk(HttpContext ctx, Session s) => ctx.Request.Headers["X-Vdi-Csrf"] == s.Csrf;
+// A POST without the session's anti-forgery value is refused; null when it carries it.
+static IResult? CsrfRefusal(HttpContext ctx, Session s) =>
+    ctx.Request.Headers["X-Vdi-Csrf"] == s.Csrf ? null : Err(403, "The request was refused (anti-forgery check).");
 
 static IResult Err(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 

@@ -19,6 +19,14 @@ public class JobTests
         return w;
     }
 
+    /// What the gateway recorded for the user, read through a sign-in of its own.
+    static async Task<List<string>> Events(string user, string password)
+    {
+        using var gw = new GatewayClient(new Uri(Base));
+        await gw.Login(user, password);
+        return Json.Arr(await gw.Events(), "items").Select(e => Json.Str(e, "what")).ToList();
+    }
+
     [AvaloniaFact]
     public async Task Start_AsksForTheGateway_OrConnectsAtOnce()
     {
@@ -155,9 +163,7 @@ public class JobTests
         await Click(w, "Back", () => Shows(w, "Windows 11 desktop"));
         await Click(w, "My desktop is slow", () => Buttons(w, "Open a ticket").Count == 1);
         await Click(w, "Open a ticket", () => Shows(w, "You already have ticket"));
-        using var gw = new GatewayClient(new Uri(Base));
-        await gw.Login("alice", "alice-pw");
-        var events = Json.Arr(await gw.Events(), "items").Select(e => Json.Str(e, "what"));
+        var events = await Events("alice", "alice-pw");
         Assert.Contains(events, e => e.StartsWith("Opened ticket") && e.EndsWith(": typing lags"));
     }
 
@@ -177,9 +183,7 @@ public class JobTests
         await SignIn(w, "dave", "dave-pw");
         await Until(() => Shows(w, "No desktops"));
         w.Close();
-        using var gw = new GatewayClient(new Uri(Base));
-        await gw.Login("dave", "dave-pw");
-        var events = Json.Arr(await gw.Events(), "items").Select(e => Json.Str(e, "what")).ToList();
+        var events = await Events("dave", "dave-pw");
         Assert.Equal(new[] { "Signed in", "Signed out", "Signed in", "Signed out", "Signed in" }, events.TakeLast(5));
     }
 
