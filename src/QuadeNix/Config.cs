@@ -20,7 +20,7 @@ public static class Config
         {
             // Reading the machine policy refreshes the cached kiosk flag as a side effect, so it
             // must run before that flag is read; the returned gateway and lock are not used here.
-            string? policy = Machine(out bool locked);
+            Machine(out _);
             return CommandLineKiosk || _kioskPol;
         }
     }
@@ -30,7 +30,7 @@ public static class Config
     {
         // The policy read refreshes the cached idle value first; a policy value of 0 becomes 1 and
         // 500 becomes 240.
-        get { string? p = Machine(out bool lk); return Math.Max(1, Math.Min(240, _kioskIdle)); }
+        get { Machine(out _); return Math.Max(1, Math.Min(240, _kioskIdle)); }
     }
     private static int _kioskIdle = 5;
 

@@ -95,7 +95,7 @@ public sealed class MainWindow : Window
                 // pointer or pressing a key resets _lastAct. The timer ticks every 30 seconds, so
                 // a sign-out can come up to about 30 seconds after Config.KioskIdleMin is reached.
                 if (_gw != null && !_inSession && (DateTime.UtcNow - _lastAct).TotalMinutes >= Config.KioskIdleMin
-                    && _items.Count >= 0 && _signedIn)
+                    && _signedIn)
                     await SignOut("Signed out after " + Config.KioskIdleMin + " minutes without a session.");
             };
             idle.Start();
@@ -352,9 +352,8 @@ public sealed class MainWindow : Window
             {
                 var lvl = Json.Str(c, "state");
                 var mark = lvl == "ok" ? "OK" : lvl == "warn" ? "Attention" : lvl == "bad" ? "Problem" : "Not measured";
-                var row = T(mark + " - " + Json.Str(c, "label") + ": " + Json.Str(c, "detail")
-                    + (Json.Str(c, "hint").Length > 0 ? "  " + Json.Str(c, "hint") : ""), 13, lvl == "bad");
-                p.Children.Add(row);
+                p.Children.Add(T(mark + " - " + Json.Str(c, "label") + ": " + Json.Str(c, "detail")
+                    + (Json.Str(c, "hint").Length > 0 ? "  " + Json.Str(c, "hint") : ""), 13, lvl == "bad"));
             }
             if (Json.Str(s, "ticket").Length > 0)
                 p.Children.Add(T("Ticket " + Json.Str(s, "ticket") + " is open - IT will contact you.", 14, true));
@@ -458,7 +457,7 @@ public sealed class MainWindow : Window
             // A tile that is accelerated only gets just the browser button and returns early, with
             // no Remote Desktop button.
             if (!Tiles.Native(it))
-            { var card = new Border { Child = panel, Padding = new Avalonia.Thickness(14), Margin = new Avalonia.Thickness(0, 0, 12, 12), CornerRadius = new CornerRadius(10), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Avalonia.Media.Brushes.Gray }; return card; }
+            { return new Border { Child = panel, Padding = new Avalonia.Thickness(14), Margin = new Avalonia.Thickness(0, 0, 12, 12), CornerRadius = new CornerRadius(10), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Avalonia.Media.Brushes.Gray }; }
         }
         // For example, a tile with no session that is both accelerated and native reads "Open with
         // Remote Desktop" as a secondary button. A connected tile always reads "Resume".
@@ -466,8 +465,7 @@ public sealed class MainWindow : Window
         btn.IsEnabled = open;
         btn.Click += async (_, _) => await Launch(it, btn);
         panel.Children.Add(btn);
-        var c = new Border { Child = panel, Padding = new Avalonia.Thickness(14), Margin = new Avalonia.Thickness(0, 0, 12, 12), CornerRadius = new CornerRadius(10), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Avalonia.Media.Brushes.Gray };
-        return c;
+        return new Border { Child = panel, Padding = new Avalonia.Thickness(14), Margin = new Avalonia.Thickness(0, 0, 12, 12), CornerRadius = new CornerRadius(10), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Avalonia.Media.Brushes.Gray };
     }
 
     // Launch: the gateway prepares the session, then the client opens it.
@@ -515,10 +513,9 @@ public sealed class MainWindow : Window
                 // once the client is opened. Only kiosk mode waits for the session.
                 if (err != null || !Config.Kiosk || proc == null) break;
                 _inSession = true;
-                var p0 = proc;
                 // WaitForExit runs on a pool thread so the UI stays responsive. While it runs,
                 // _inSession keeps the idle timer from signing out.
-                await Task.Run(() => { try { p0.WaitForExit(); } catch { } });
+                await Task.Run(() => { try { proc.WaitForExit(); } catch { } });
                 _inSession = false;
                 // The idle clock restarts when the session ends so the timer does not fire at the
                 // same moment as the sign-out below.
