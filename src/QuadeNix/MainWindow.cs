@@ -33,7 +33,7 @@ public sealed class MainWindow : Window
 
     public MainWindow()
     {
-        Title = "TRINITY Receiver";
+        Title = AppInfo.Name;
         Width = 880; Height = 620; MinWidth = 420; MinHeight = 420;
 
         _view = new ContentControl { };
@@ -49,10 +49,10 @@ public sealed class MainWindow : Window
             Spacing = 10,
             Margin = new Avalonia.Thickness(0, 0, 0, 16),
         };
-        head.Children.Add(new TextBlock { Text = "TRINITY Receiver", FontSize = 22, FontWeight = FontWeight.SemiBold });
+        head.Children.Add(new TextBlock { Text = AppInfo.Name, FontSize = 22, FontWeight = FontWeight.SemiBold });
         head.Children.Add(new TextBlock
         {
-            Text = "1.1.1", Opacity = .6,
+            Text = AppInfo.Version, Opacity = .6,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
             Margin = new Avalonia.Thickness(0, 0, 0, 3),
         });
@@ -290,7 +290,7 @@ public sealed class MainWindow : Window
         portal.Click += (_, _) => RdpLauncher.OpenUrl(_gw.Base.ToString());
         var about = new Button { Content = "About" };
         about.Click += (_, _) => Status(
-            "TRINITY Receiver 1.1.1 - gateway " + _gw.Base + ". Sessions open in " + RdpLauncher.ClientName + " (Remote Desktop protocol); this app does not record them.");
+            AppInfo.Name + " " + AppInfo.Version + " - gateway " + _gw.Base + ". Sessions open in " + RdpLauncher.ClientName + " (Remote Desktop protocol); this app does not record them.");
         var so = new Button { Content = "Sign out" };
         so.Click += async (_, _) => await SignOut();
         var slow = new Button { Content = "My desktop is slow" };

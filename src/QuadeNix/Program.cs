@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Styling;
@@ -14,7 +15,7 @@ public static class Program
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--gateway") Config.CommandLineGateway = args[i + 1];
         // "--kiosk" matches only as a whole argument, and it is case-sensitive.
-        if (System.Linq.Enumerable.Contains(args, "--kiosk")) Config.CommandLineKiosk = true;
+        if (args.Contains("--kiosk")) Config.CommandLineKiosk = true;
         return AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .LogToTrace()
@@ -28,7 +29,7 @@ public sealed class App : Application
     {
         Styles.Add(new FluentTheme());
         RequestedThemeVariant = ThemeVariant.Default;
-        Name = "TRINITY Receiver";
+        Name = DorroBex.AppInfo.Name;
     }
 
     public override void OnFrameworkInitializationCompleted()
