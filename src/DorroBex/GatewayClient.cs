@@ -81,8 +81,7 @@ public sealed class GatewayClient : IDisposable
         if (!p.EndsWith("/vdi", StringComparison.OrdinalIgnoreCase)) p += "/vdi";
         // Query and fragment are dropped here, and the trailing slash makes relative paths like
         // "api/me" resolve under /vdi/.
-        var b = new UriBuilder(u.Scheme, u.Host, u.Port, p + "/");
-        return b.Uri;
+        return new UriBuilder(u.Scheme, u.Host, u.Port, p + "/").Uri;
     }
 
     /// <summary>Scheme://host:port of the gateway.</summary>
